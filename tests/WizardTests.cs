@@ -45,8 +45,11 @@ public class WizardTests
         }
         finally
         {
-            File.WriteAllText(Path.Combine(dir, "data", "stop.flag"), "");
-            Home.WaitFor(() => Home.Get(port, "/wx/info") == null, 20, "the supervisor to stop");
+            if (Directory.Exists(Path.Combine(dir, "data")))
+            {
+                File.WriteAllText(Path.Combine(dir, "data", "stop.flag"), "");
+                Home.WaitFor(() => Home.Get(port, "/wx/info") == null, 20, "the supervisor to stop");
+            }
         }
     }
 
