@@ -89,7 +89,11 @@ public class LauncherTests
                 Home.WaitFor(() => Home.Get(port, "/wx/info") != null && home.Pids("wx-connector.cjs").Count == 1, 40, "the connector");
                 int first = home.Pids("wx-connector.cjs")[0];
                 Process.GetProcessById(first).Kill();
-                Home.WaitFor(() => Home.Get(port, "/wx/info") != null && home.Pids("wx-connector.cjs").Count == 1 && home.Pids("wx-connector.cjs")[0] != first, 40, "the connector to be started again");
+                Home.WaitFor(() =>
+                {
+                    List<int> now = home.Pids("wx-connector.cjs");
+                    return now.Count == 1 && now[0] != first && Home.Get(port, "/wx/info") != null;
+                }, 40, "the connector to be started again");
 
                 // Right-click the tray icon, then choose 退出怪兽CODE, the menu's third row.
                 Thread.Sleep(2000);

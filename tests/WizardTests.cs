@@ -30,7 +30,7 @@ public class WizardTests
         try
         {
             Assert.Equal("怪兽CODE 安装向导", form.Text);
-            CloseDialog(form, "安装失败", () => Click(form));
+            ClickInstall(form, "安装失败");
             Assert.True(form.Visible);
 
             form.Invoke((MethodInvoker)delegate
@@ -38,7 +38,7 @@ public class WizardTests
                 form.Controls.Find("keyBox", true)[0].Text = "KEY";
                 ((NumericUpDown)form.Controls.Find("portBox", true)[0]).Value = port;
             });
-            CloseDialog(form, "安装完成", () => Click(form));
+            ClickInstall(form, "安装完成");
             Home.WaitFor(() => Home.Get(port, "/wx/info") != null, 40, "the connector");
             Assert.Contains("\"port\":" + port, File.ReadAllText(Path.Combine(dir, "data", "config.json")));
             Assert.True(ui.Join(10000));
@@ -53,15 +53,10 @@ public class WizardTests
         }
     }
 
-    static void Click(Form form)
+    /// <summary>Clicks 安装, waits for the message box with this caption, then closes it.</summary>
+    static void ClickInstall(Form form, string caption)
     {
         form.BeginInvoke((MethodInvoker)delegate { ((Button)form.Controls.Find("installButton", true)[0]).PerformClick(); });
-    }
-
-    /// <summary>Waits for the message box with this caption to open, then closes it.</summary>
-    static void CloseDialog(Form form, string caption, Action action)
-    {
-        action();
         Form dialog = null;
         Home.WaitFor(() => (dialog = (Form)form.Invoke((Func<Form>)(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption)))) != null, 60, caption);
         form.Invoke((MethodInvoker)dialog.Close);
