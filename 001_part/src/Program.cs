@@ -210,6 +210,8 @@ static class Program {
             // Rechecked because the kill and wait steps above take seconds, during which a stop
             // may arrive.
             if (exiting) { KillChild(); return; }
+            // The earlier child has exited or been killed; its handle is released before the restart.
+            if (local != null) local.Dispose();
             string err;
             Process p = StartNode(dir, out err);
             lock (ChildLock) { child = p; }
