@@ -63,10 +63,11 @@ sealed class Home : IDisposable
     public List<int> Pids(string text)
     {
         List<int> pids = new List<int>();
+        int self = Process.GetCurrentProcess().Id;
         foreach (string d in Directory.GetDirectories("/proc"))
         {
             int pid;
-            if (!int.TryParse(Path.GetFileName(d), out pid) || pid == Process.GetCurrentProcess().Id) continue;
+            if (!int.TryParse(Path.GetFileName(d), out pid) || pid == self) continue;
             try
             {
                 string cmd = File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' ');
