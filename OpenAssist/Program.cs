@@ -23,19 +23,18 @@ namespace OpenAssist
             {
                 string key = args[1], ws = null;
 
-                string k = "";
+                string apiKey = "";
 
                 int port = 4098;
 
-                bool doTest = false, shortcut_ = true, autostart = true, noStart = false, registry = false;
+                bool doTest = false, shortcut = true, autostart = true, noStart = false, noRegistry = false;
 
                 // Options start after the key; unknown arguments are skipped, and an option
                 // needing a value that comes last is ignored rather than rejected.
                 for (int i = 2; i < args.Length; i++)
-
                 {
                     if (args[i] == "--key" && i + 1 < args.Length)
-                        k = args[++i];
+                        apiKey = args[++i];
                     else if (args[i] == "--port" && i + 1 < args.Length)
                     {
                         int p;
@@ -56,13 +55,13 @@ namespace OpenAssist
                     else if (args[i] == "--test")
                         doTest = true;
                     else if (args[i] == "--no-shortcut")
-                        shortcut_ = false;
+                        shortcut = false;
                     else if (args[i] == "--no-autostart")
                         autostart = false;
                     else if (args[i] == "--no-start")
                         noStart = true;
                     else if (args[i] == "--no-registry")
-                        registry = true;
+                        noRegistry = true;
                 }
                 try
                 {
@@ -78,8 +77,7 @@ namespace OpenAssist
                     {
                         // Arguments are positional, so the null and the inverted noStart flag must
                         // stay in the order Installer.Run expects.
-                        Installer.Run(key, ws, k, autostart, shortcut_, port, null, !noStart, registry);
-
+                        Installer.Run(key, ws, apiKey, autostart, shortcut, port, null, !noStart, noRegistry);
 
                         Console.WriteLine("INSTALL OK " + key);
                     }
