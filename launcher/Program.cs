@@ -87,7 +87,7 @@ static class Program {
         bool created = false;
         // The using block keeps the mutex alive for the whole supervised run; created is false
         // when another process already holds the name.
-        using (System.Threading.Mutex once = new System.Threading.Mutex(true, mutexName, out created)) {
+        using (Mutex once = new Mutex(true, mutexName, out created)) {
             Log(logFile, "supervisor start pid=" + Process.GetCurrentProcess().Id + " port=" + port + " dir=" + dir + " open=" + open);
             if (!created) {
                 Log(logFile, "another supervisor already running for port " + port + ", open page if requested");
@@ -121,19 +121,19 @@ static class Program {
     /// Tries the embedded "app.ico" resource at small-icon size, then the executable's associated
     /// icon, then the system default, so it never returns null.
     /// </summary>
-    static System.Drawing.Icon LoadTrayIcon() {
+    static Icon LoadTrayIcon() {
         try {
             System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
             using (Stream s = asm.GetManifestResourceStream("app.ico")) {
                 if (s != null) {
                     Size sz = SystemInformation.SmallIconSize;
-                    return new System.Drawing.Icon(s, sz.Width, sz.Height);
+                    return new Icon(s, sz.Width, sz.Height);
                 }
             }
         } catch { }
         try {
-            System.Drawing.Icon fe = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-            if (fe != null) return fe;
+            Icon exeIcon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            if (exeIcon != null) return exeIcon;
         } catch { }
         return SystemIcons.Application;
     }
@@ -181,8 +181,7 @@ static class Program {
                 ExitTray();
                 return;
             }
-            bool up = IsConnectorUp(port);
-            if (up) {
+            if (IsConnectorUp(port)) {
                 monFail = 0;
                 startFail = 0;
                 if (open && !opened) { opened = true; OpenAdmin(port); }
@@ -292,16 +291,16 @@ static class Program {
     static void RequestConnectorExit(int port) {
         try {
             string url = "http://127.0.0.1:" + port + "/admin/api/exit";
-            HttpWebRequest w = (HttpWebRequest)WebRequest.Create(url);
-            w.Method = "POST";
-            w.ContentType = "application/json";
-            w.Headers["Origin"] = "http://127.0.0.1:" + port;
-            w.Timeout = 2500;
-            w.ReadWriteTimeout = 2500;
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.Method = "POST";
+            req.ContentType = "application/json";
+            req.Headers["Origin"] = "http://127.0.0.1:" + port;
+            req.Timeout = 2500;
+            req.ReadWriteTimeout = 2500;
             byte[] body = Encoding.UTF8.GetBytes("{\"confirm\":true}");
-            w.ContentLength = body.Length;
-            using (Stream rs = w.GetRequestStream()) rs.Write(body, 0, body.Length);
-            using (HttpWebResponse resp = (HttpWebResponse)w.GetResponse()) using (StreamReader rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) rd.ReadToEnd();
+            req.ContentLength = body.Length;
+            using (Stream rs = req.GetRequestStream()) rs.Write(body, 0, body.Length);
+            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) using (StreamReader rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) rd.ReadToEnd();
         } catch { }
     }
 
@@ -428,19 +427,19 @@ static class Program {
                 continue;
             }
             if (ch == '"') {
-                int j2 = i + 1; StringBuilder sb = new StringBuilder();
+                int end = i + 1; StringBuilder sb = new StringBuilder();
                 // Reads the quoted text into sb, skipping each backslash together with the
                 // character after it.
-                while (j2 < json.Length && json[j2] != '"') { if (json[j2] == '\\') { j2 += 2; continue; } sb.Append(json[j2]); j2++; }
-                if (j2 < json.Length && depth == 1 && sb.ToString() == key) {
-                    int j3 = j2 + 1;
-                    while (j3 < json.Length && (json[j3] == ' ' || json[j3] == '\t' || json[j3] == '\r' || json[j3] == '\n' || json[j3] == ':')) j3++;
+                while (end < json.Length && json[end] != '"') { if (json[end] == '\\') { end += 2; continue; } sb.Append(json[end]); end++; }
+                if (end < json.Length && depth == 1 && sb.ToString() == key) {
+                    int pos = end + 1;
+                    while (pos < json.Length && (json[pos] == ' ' || json[pos] == '\t' || json[pos] == '\r' || json[pos] == '\n' || json[pos] == ':')) pos++;
                     int n = 0; bool any = false;
-                    while (j3 < json.Length && json[j3] >= '0' && json[j3] <= '9') { n = n * 10 + (json[j3] - '0'); any = true; j3++; }
+                    while (pos < json.Length && json[pos] >= '0' && json[pos] <= '9') { n = n * 10 + (json[pos] - '0'); any = true; pos++; }
                     if (any) return n;
                 }
                 // Jumps to the closing quote; the loop's i++ then moves past it.
-                i = j2; continue;
+                i = end; continue;
             }
             if (ch == '{') depth++; else if (ch == '}') depth--;
         }
@@ -462,8 +461,7 @@ static class Program {
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.WindowStyle = ProcessWindowStyle.Hidden;
-            Process p = Process.Start(psi);
-            return p;
+            return Process.Start(psi);
         } catch (Exception ex) {
             err = ex.Message;
             return null;
@@ -503,7 +501,7 @@ static class Program {
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) {
                 string body = sr.ReadToEnd();
                 // These are plain substring checks on the body, not parsed fields.
-                if (body.Contains("\"pub\"") == false || body.Contains("\"mid\"") == false || body.Contains("\"name\"") == false) return false;
+                if (!body.Contains("\"pub\"") || !body.Contains("\"mid\"") || !body.Contains("\"name\"")) return false;
                 string expected = ReadMyMid();
                 if (!string.IsNullOrEmpty(expected)) {
                     string got = JsonStringField(body, "mid");
